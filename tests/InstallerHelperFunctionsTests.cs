@@ -38,7 +38,7 @@ namespace CustomActions.Tests
 	public class InstallerHelperFunctionsTests : IClassFixture<Machine>
 	{
 		const string HelperKey = @"Software\Agilent\IO Libraries\CurrentVersion";
-		readonly string tempFile, iolibs, sys, events;
+		readonly string tempFile, iolibs, sys, installUtilLog, iprocsvrLog, events;
 
 		// Each test starts on an installed machine, with no temp file, stand-in log or event entry.
 		public InstallerHelperFunctionsTests(Machine machine)
@@ -46,10 +46,12 @@ namespace CustomActions.Tests
 			tempFile = Path.Combine(machine.Dir, "tmp", "IOLibsVisaPresent.tmp");
 			iolibs = Path.Combine(machine.Dir, "iolibs");
 			sys = Path.Combine(iolibs, "AgGpib32Svc.sys");
+			installUtilLog = Path.Combine(iolibs, "standin.log");
+			iprocsvrLog = Path.Combine(iolibs, "Bin", "standin.log");
 			events = Path.Combine(machine.Dir, "eventlog", "Application");
 			SetHelperKey(1, true);
 			File.WriteAllText(sys, "");
-			foreach (string file in Directory.GetFiles(events).Concat(new[] { tempFile, iolibs + "/standin.log", iolibs + "/Bin/standin.log" }))
+			foreach (string file in Directory.GetFiles(events).Concat(new[] { tempFile, installUtilLog, iprocsvrLog }))
 				File.Delete(file);
 		}
 
@@ -111,9 +113,8 @@ namespace CustomActions.Tests
 		{
 			if (!withSys) File.Delete(sys);
 			Assert.Equal(0, Run("/" + name));
-			string log = Path.Combine(iolibs, "standin.log");
-			if (withSys) Assert.Equal(new[] { "installutil.exe " + prefix + sys }, File.ReadAllLines(log));
-			else Assert.False(File.Exists(log));
+			if (withSys) Assert.Equal(new[] { "installutil.exe " + prefix + sys }, File.ReadAllLines(installUtilLog));
+			else Assert.False(File.Exists(installUtilLog));
 			Assert.Contains(name + " executed", Events());
 		}
 
@@ -121,10 +122,9 @@ namespace CustomActions.Tests
 		public void LaunchStartsIprocsvrInBinWithQuietSwitch()
 		{
 			Assert.Equal(0, Run("/launchiprocsvr"));
-			string log = Path.Combine(iolibs, "Bin", "standin.log");
-			for (int i = 0; i < 100 && !File.Exists(log); i++)
+			for (int i = 0; i < 100 && !File.Exists(iprocsvrLog); i++)
 				Thread.Sleep(100);
-			Assert.Equal(new[] { "iprocsvr.exe -q" }, File.ReadAllLines(log));
+			Assert.Equal(new[] { "iprocsvr.exe -q" }, File.ReadAllLines(iprocsvrLog));
 		}
 
 		[Theory]
