@@ -136,6 +136,9 @@ namespace CustomActions
 				startInfo.Arguments = arg + "\"" + aggpibServiceDir + "\"";
 				p.StartInfo = startInfo;
 				p.Start();
+				// Drains the redirected output so that installutil never blocks on a full pipe.
+				p.BeginOutputReadLine();
+				p.BeginErrorReadLine();
 				// Waits at most 10 seconds (10000 ms) and returns whether or not installutil has
 				// finished.
 				p.WaitForExit(10000);
