@@ -10,7 +10,7 @@ namespace CustomActions
 		[STAThread]
 		static void Main(string[] args)
 		{
-			int errorLoggingAndExitCode = 0;
+			int exitCode = 0;
 			try
 			{
 				if (args.Length == 0) 
@@ -57,12 +57,12 @@ namespace CustomActions
 			}
 			catch(Exception e)
 			{
-				errorLoggingAndExitCode = -1;
+				exitCode = -1;
 				EventLog.WriteEntry("IO Libraries Installer", "The process failed: " + e.ToString(), EventLogEntryType.Error);
 			}
 			// Exit code is 0 on success, with no arguments or with an unknown switch, and -1 after
 			// any exception, whose full text goes to the event log.
-			Environment.ExitCode = errorLoggingAndExitCode;
+			Environment.ExitCode = exitCode;
 		}
 
 		//Util functions here...
