@@ -121,8 +121,8 @@ namespace CustomActions
 			string iolibsDir = GetIOLibsDirectory();
 			string installUtilDir = GetInstallUtilDirectory();
 			string installUtil = System.IO.Path.Combine(installUtilDir, "installutil.exe");
-			string aggpibServiceDir = System.IO.Path.Combine(iolibsDir, "AgGpib32Svc.sys");
-			if(File.Exists(aggpibServiceDir))
+			string aggpibServicePath = System.IO.Path.Combine(iolibsDir, "AgGpib32Svc.sys");
+			if(File.Exists(aggpibServicePath))
 			{
 				ProcessStartInfo startInfo = new ProcessStartInfo(installUtil);
 				Process p = new Process();
@@ -133,7 +133,7 @@ namespace CustomActions
 				startInfo.CreateNoWindow = true;
 				// "/u " keeps its trailing space to separate the switch from the quoted path; an
 				// empty arg installs.
-				startInfo.Arguments = arg + "\"" + aggpibServiceDir + "\"";
+				startInfo.Arguments = arg + "\"" + aggpibServicePath + "\"";
 				p.StartInfo = startInfo;
 				p.Start();
 				// Drains the redirected output so that installutil never blocks on a full pipe.
@@ -147,13 +147,13 @@ namespace CustomActions
 
 		public void LaunchIprocsvr()
 		{
-			string iolibsDir = System.IO.Path.Combine(GetIOLibsDirectory(), "Bin");
-			string iprocsvr = System.IO.Path.Combine(iolibsDir, "iprocsvr.exe");
+			string iolibsBinDir = System.IO.Path.Combine(GetIOLibsDirectory(), "Bin");
+			string iprocsvr = System.IO.Path.Combine(iolibsBinDir, "iprocsvr.exe");
 			if (File.Exists(iprocsvr))
 			{
 				ProcessStartInfo startInfo = new ProcessStartInfo(iprocsvr);
 				Process p = new Process();
-				startInfo.WorkingDirectory = iolibsDir;
+				startInfo.WorkingDirectory = iolibsBinDir;
 				startInfo.Arguments = " -q";
 				p.StartInfo = startInfo;
 				// Not waited on, so the server keeps running after this helper exits.
