@@ -101,7 +101,7 @@ namespace CustomActions.Tests
 			File.WriteAllText(tempFile, text);
 			Assert.Equal(0, Run("/importVisaPresent"));
 			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(HelperKey))
-				Assert.Equal((object)stored, key.GetValue("IOLibrariesVisaPresent"));
+				Assert.Equal(stored, key.GetValue("IOLibrariesVisaPresent"));
 			Assert.False(File.Exists(tempFile));
 		}
 
